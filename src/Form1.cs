@@ -655,9 +655,9 @@ namespace MusicEQ
                 SetOverlayMode(overlayMode);
 
                 // 感度
-                trackBar1.Value = Math.Clamp(
+                trackBar1.Value = Math.Min(Math.Max(
                     settings.BoostValue,
-                    trackBar1.Minimum,
+                    trackBar1.Minimum),
                     trackBar1.Maximum
                 );
                 // The boost follows the clamped track bar value, so a saved value outside 0 to 13
