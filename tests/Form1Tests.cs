@@ -3,7 +3,6 @@
  * rules those jobs rest on. Private members are reached by reflection and controls through their
  * own events. Each test runs in a fresh temporary working directory, where MusicEQ.json goes.
  */
-using MusicEQ;
 using NAudio.Wave;
 using NAudio.Wave.SampleProviders;
 using System.ComponentModel;
