@@ -70,7 +70,7 @@ namespace MusicEQ
         };
 
         /// <summary>
-        /// Rolling window of weighted samples; fftPos is the next slot to fill.
+        /// Rolling window of raw samples; fftPos is the next slot to fill.
         /// </summary>
         readonly Complex[] fftBuffer = new Complex[FftSize];
         int fftPos = 0;
@@ -146,7 +146,8 @@ namespace MusicEQ
             capture?.StopRecording();
             capture?.Dispose();
 
-            var enumerator = new MMDeviceEnumerator();
+            device?.Dispose();
+            using var enumerator = new MMDeviceEnumerator();
             device = enumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
 
             if (!AnalyzeMode)
@@ -207,17 +208,19 @@ namespace MusicEQ
 
         private void AddSample(float value)
         {
-            // The Hamming weight is applied as each sample is stored, using its slot position.
-            fftBuffer[fftPos].X = (float)(value * FastFourierTransform.HammingWindow(fftPos, FftSize));
+            fftBuffer[fftPos].X = value;
             fftBuffer[fftPos].Y = 0;
             fftPos++;
 
             if (fftPos >= FftSize)
             {
                 // The transform works in place, so it runs on a copy, and the rolling buffer keeps
-                // its weighted samples for the overlap shift.
+                // its raw samples for the overlap shift. The Hamming weight goes on the copy, by
+                // each sample's place in the window.
                 Complex[] copy = new Complex[FftSize];
                 fftBuffer.CopyTo(copy, 0);
+                for (int n = 0; n < FftSize; n++)
+                    copy[n].X *= (float)FastFourierTransform.HammingWindow(n, FftSize);
 
                 FastFourierTransform.FFT(true, FftBits, copy);
                 ProcessFFT(copy);

@@ -14,16 +14,23 @@ namespace NAudio.CoreAudioApi
 
     public enum Role { Multimedia }
 
-    public class MMDeviceEnumerator
+    public class MMDeviceEnumerator : IDisposable
     {
         public MMDevice GetDefaultAudioEndpoint(DataFlow dataFlow, Role role)
         {
             return new MMDevice();
         }
+
+        /// <summary>
+        /// The stand-in holds nothing native, so there is nothing to release.
+        /// </summary>
+        public void Dispose() { }
     }
 
-    public class MMDevice
+    public class MMDevice : IDisposable
     {
+        public void Dispose() { }
+
         /// <summary>
         /// Names the stand-in and the file it plays, so the title bar shows what is analysed.
         /// </summary>

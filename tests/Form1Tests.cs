@@ -324,6 +324,31 @@ namespace MusicEQ.Tests
 
             Assert.Equal(8192 - 1024, Get<int>(form, "fftPos"));
             Assert.All(Get<float[]>(form, "spectrumData"), level => Assert.Equal(0f, level));
+
+            // A steady tone reads the same in the first window and in each later one, which is
+            // built partly from shifted samples.
+            form = Start();
+            typeof(Form1).GetField("sampleRate", Private).SetValue(form, 48000);
+            var levels = Get<float[]>(form, "spectrumData");
+            int sample = 0;
+            void Feed(int count)
+            {
+                var tone = new byte[count * 8];
+                for (int n = 0; n < count; n++, sample++)
+                {
+                    float value = 0.5f * (float)Math.Sin(2 * Math.PI * 1000 * sample / 48000);
+                    Buffer.BlockCopy(new[] { value, value }, 0, tone, n * 8, 8);
+                }
+                Raise(form, "Capture_DataAvailable", null, new WaveInEventArgs(tone, tone.Length));
+            }
+            Feed(8192);
+            float first = levels[17];
+            for (int window = 0; window < 8; window++)
+            {
+                Array.Clear(levels, 0, levels.Length);
+                Feed(1024);
+                Assert.InRange(levels[17], first - 1, first + 1);
+            }
         }
 
         [Fact]
