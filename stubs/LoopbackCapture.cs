@@ -22,15 +22,13 @@ namespace NAudio.CoreAudioApi
         }
 
         /// <summary>
-        /// The stand-in holds nothing native, so there is nothing to release.
+        /// The stand-ins hold nothing native, so here and in MMDevice there is nothing to release.
         /// </summary>
         public void Dispose() { }
     }
 
     public class MMDevice : IDisposable
     {
-        public void Dispose() { }
-
         /// <summary>
         /// Names the stand-in and the file it plays, so the title bar shows what is analysed.
         /// </summary>
@@ -42,6 +40,8 @@ namespace NAudio.CoreAudioApi
                 return $"Loopback stand-in ({(string.IsNullOrEmpty(file) ? "silence" : Path.GetFileName(file))})";
             }
         }
+
+        public void Dispose() { }
     }
 }
 
