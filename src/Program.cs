@@ -2,10 +2,6 @@
  * Starts the application by applying the shared startup configuration and then running the
  * spectrum window until it closes.
  */
-using NAudio.CoreAudioApi;
-using NAudio.Dsp;
-using NAudio.Wave;
-
 namespace MusicEQ
 {
     static class Program
