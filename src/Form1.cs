@@ -20,7 +20,6 @@ namespace MusicEQ
 {
     public partial class Form1 : Form
     {
-        static readonly string productName = Application.ProductName;
         /// <summary>
         /// Shown with PROGRAM_REV as a disabled version entry in the context menu, as 1001.10.
         /// </summary>
