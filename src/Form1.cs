@@ -196,7 +196,7 @@ namespace MusicEQ
                 else
                 {
                     float left  = BitConverter.ToSingle(e.Buffer, index);
-                    float right = BitConverter.ToSingle(e.Buffer, index + 4);
+                    float right = BitConverter.ToSingle(e.Buffer, index + bytesPerSample);
 
                     mono = (left + right) * 0.5f;
                 }
