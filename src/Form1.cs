@@ -272,7 +272,7 @@ namespace MusicEQ
                 if (count > 0)
                 {
                     float rms = (float)Math.Sqrt(power / count);
-                    float scale = i < 8 ? 2f : i < 16 ? 2f : 2f;
+                    float scale = 2f;
                     float value = rms * 12000f * scale * userBoost;
                     // Bars jump up at once but fall gradually: 100 becomes 100 × 0.9 − 1.5 = 88.5
                     // on the next frame, and anything under 3 snaps to zero.
